@@ -107,7 +107,7 @@ namespace TelteLin.WindowsSupport
                     new FileDirectoryLease(ReceivedFolder))
                 {
                 }
-                store = new FileStore(ReceivedFolder);
+                store = new FileStore(() => ReceivedFolder);
                 // Ready is raised only after the folder and store exist, so handlers can rely on
                 // ReceivedFolder.
                 ready = true;

@@ -20,7 +20,7 @@ namespace TelteLin.WindowsSupport {
     private string error;
     public event Action<FileTransferSnapshot> Changed;
     public event Action ShowRequested;
-    public FileTransferClient(FileStore store = null) { this.store = store ?? new FileStore("C:\\lorbetia\\remote"); }
+    public FileTransferClient(FileStore store = null) { this.store = store ?? new FileStore(() => "C:\\lorbetia\\remote"); }
     public string ReceivedFolder { get { return session == null ? null : store.Folder(session.companyName, session.counterName, "received"); } }
     public FileTransferSnapshot Snapshot() {
       lock(gate) return new FileTransferSnapshot(works.Values.Select(w => new FileTransferRow(w.offer.id, w.offer.name, w.outgoing ? "Sent" : "Received", w.bytes, w.offer.size, w.state, w.error)).ToList(), ready, error);

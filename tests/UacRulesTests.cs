@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
+using TelteLin.UacSupport;
+using TelteLin.WindowsSupport;
+using Xunit;
+
+namespace TelteLin.Tests
+{
+    public class UacRulesTests
+    {
+        static readonly string Nonce = new string('a', 64);
+
+        [Fact]
+        public void LeaseLivesOnOrderedHeartbeatsUntilApprovalEnds()
+        {
+            var now = new DateTimeOffset(2026, 12, 14, 12, 0, 0, TimeSpan.Zero);
+            var lease = new UacLease(Nonce, now.AddMinutes(5), 1000);
+            Assert.True(lease.Alive(now, 11000));
+            Assert.False(lease.Alive(now, 11001));
+            Assert.False(lease.Beat(new string('b', 64), 1, 2000));
+            Assert.False(lease.Beat(Nonce, 2, 2000));
+            Assert.True(lease.Beat(Nonce, 1, 9000));
+            Assert.False(lease.Beat(Nonce, 1, 9500));
+            Assert.True(lease.Alive(now, 19000));
+            Assert.False(lease.Alive(now.AddMinutes(5), 9000));
+            lease.Stop();
+            Assert.False(lease.Alive(now, 9000));
+            Assert.False(lease.Beat(Nonce, 2, 9000));
+        }
+
+        [Fact]
+        public async Task StreamGuardReleasesWritesOnlyOnAnAllowedDesktop()
+        {
+            var state = UacDesktopState.Allowed;
+            using (var lifetime = new CancellationTokenSource())
+            using (var guard = new UacStreamGuard(() => state, lifetime, 200))
+            {
+                await guard.WaitAsync(CancellationToken.None);
+                state = UacDesktopState.Transition;
+                var waiting = guard.WaitAsync(CancellationToken.None);
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting);
+                Assert.True(guard.Failed);
+                Assert.True(lifetime.IsCancellationRequested);
+            }
+            using (var lifetime = new CancellationTokenSource())
+            using (var guard = new UacStreamGuard(() => UacDesktopState.Denied, lifetime, 5000))
+            {
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => guard.WaitAsync(CancellationToken.None));
+                Assert.True(guard.Failed);
+            }
+        }
+
+        [Fact]
+        public async Task PipeMessagesAreLengthFramedJson()
+        {
+            using (var server = new AnonymousPipeServerStream(PipeDirection.Out))
+            using (var client = new AnonymousPipeClientStream(PipeDirection.In, server.ClientSafePipeHandle))
+            {
+                await UacPipe.WriteAsync(server, new { type = "hello", nonce = Nonce }, CancellationToken.None);
+                Assert.Equal("{\"type\":\"hello\",\"nonce\":\"" + Nonce + "\"}", await UacPipe.ReadAsync(client, CancellationToken.None));
+                // A header announcing more than 64 KiB is refused before anything is allocated.
+                await server.WriteAsync(new byte[] { 0, 1, 0, 1 }, 0, 4);
+                await Assert.ThrowsAsync<InvalidDataException>(() => UacPipe.ReadAsync(client, CancellationToken.None));
+                await server.WriteAsync(new byte[] { 0, 0, 0, 9, (byte)'{' }, 0, 5);
+                server.Dispose();
+                await Assert.ThrowsAsync<EndOfStreamException>(() => UacPipe.ReadAsync(client, CancellationToken.None));
+            }
+        }
+    }
+}

@@ -58,5 +58,17 @@ namespace TelteLin.Tests
                 Assert.Contains("--control-folder &quot;%1&quot;", command);
             }
         }
+
+        [Fact]
+        public void ControlFolderLinkOfTheRegisteredSchemeIsAccepted()
+        {
+            var session = new string('a', 64);
+            var ticket = new string('b', 64);
+            var launch = ControllerLaunch.Parse("teltelin-remote-folder://open?session=" + session + "&ticket=" + ticket);
+            Assert.Equal(session, launch.SessionId);
+            Assert.Equal(ticket, launch.Ticket);
+            Assert.Throws<System.ArgumentException>(() => ControllerLaunch.Parse("other-remote-folder://open?session=" + session + "&ticket=" + ticket));
+            Assert.Throws<System.ArgumentException>(() => ControllerLaunch.Parse("teltelin-remote-folder://open?session=" + session + "&ticket=" + ticket + "\n"));
+        }
     }
 }

@@ -104,5 +104,44 @@ namespace TelteLin.Tests
             Assert.IsType<InvalidDataException>(error);
             Assert.Equal(Version, sent.ToArray());
         }
+
+        [Fact]
+        public async Task ClipboardCommandsReachTheirHandlers()
+        {
+            var id = "0123456789abcdef0123456789abcdef";
+            var pasted = new List<string>();
+            var stored = new List<string>();
+            var images = new List<byte[]>();
+            var input = Bytes(ClientStart,
+                Clipboard("TELTELIN-PASTE/1:" + id + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Grüße"))),
+                Clipboard("TELTELIN-STORE/1:" + id + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes("kept"))),
+                Clipboard("TELTELIN-IMAGE/1:" + id + ":" + Convert.ToBase64String(new byte[] { 137, 80 })));
+            var error = await Record.ExceptionAsync(() => RfbPolicy.ClientAsync(new MemoryStream(input), Send, CancellationToken.None,
+                (request, text) => { pasted.Add(request + " " + text); return Task.FromResult(0); },
+                (request, text) => { stored.Add(text); return Task.FromResult(0); },
+                null,
+                (request, data) => { images.Add(data); return Task.FromResult(0); }));
+            Assert.IsType<EndOfStreamException>(error);
+            Assert.Equal(new[] { id + " Grüße" }, pasted);
+            Assert.Equal(new[] { "kept" }, stored);
+            Assert.Equal(new byte[] { 137, 80 }, Assert.Single(images));
+            // Clipboard commands are consumed here and never reach the engine.
+            Assert.Equal(ClientStart, sent.ToArray());
+            Assert.Throws<InvalidDataException>(() => RemoteClipboard.RequestId(Encoding.ASCII.GetBytes("TELTELIN-PASTE/1:" + id.ToUpperInvariant() + ":")));
+        }
+
+        [Fact]
+        public async Task ResetReleasesHeldInputThenReportsTheRevision()
+        {
+            var resets = new List<long>();
+            Func<long, Task> reset = revision => { resets.Add(revision); return Task.FromResult(0); };
+            var input = Bytes(ClientStart, 4, 1, 0, 0, Be32(0x61), 5, 3, 0, 10, 0, 20, Clipboard("TELTELIN-RESET/1:5"));
+            Assert.IsType<EndOfStreamException>(await Client(input, reset));
+            Assert.Equal(new long[] { 5 }, resets);
+            var released = Bytes(4, 0, 0, 0, Be32(0x61), 5, 0, 0, 10, 0, 20);
+            Assert.Equal(released, sent.Skip(sent.Count - released.Length).ToArray());
+            Assert.IsType<InvalidDataException>(await Client(Bytes(ClientStart, Clipboard("TELTELIN-RESET/1:0")), reset));
+            Assert.Equal(new long[] { 5 }, resets);
+        }
     }
 }

@@ -69,5 +69,27 @@ namespace TelteLin.Tests
                 await Assert.ThrowsAsync<EndOfStreamException>(() => UacPipe.ReadAsync(client, CancellationToken.None));
             }
         }
+
+        [Fact]
+        public void StartRequestFromTheHelperValidates()
+        {
+            var start = new UacStart
+            {
+                command = "start",
+                nonce = Nonce,
+                requestId = new string('1', 32),
+                deviceId = new string('2', 64),
+                deviceCredential = new string('3', 64),
+                productId = "PRODUCT-1",
+                counterId = 4,
+                sessionId = new string('5', 64),
+                dataToken = new string('6', 64),
+                controlAllowed = true
+            };
+            start.Validate();
+            Assert.Equal("C4", start.Enrollment().counterName);
+            start.counterId = 0;
+            Assert.Throws<InvalidOperationException>(() => start.Validate());
+        }
     }
 }

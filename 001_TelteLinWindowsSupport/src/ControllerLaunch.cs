@@ -12,11 +12,11 @@ SessionId=session;
 Ticket=ticket;}
 // The exact string shape is the allowlist.
 public static ControllerLaunch Parse(string uri){
- // Over 256 characters is rejected before matching; a valid link is 189.
+ // Over 256 characters is rejected before matching; a valid link is 174.
  if(uri==null||uri.Length>256)throw new ArgumentException("Invalid controller launch");
  // \A and \z anchor the whole string, so no trailing text or newline is accepted, and only
  // lowercase hex fits.
- var m=Regex.Match(uri,@"\Asqlpos-remote-folder://open\?session=([a-f0-9]{64})&ticket=([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
+ var m=Regex.Match(uri,@"\Ateltelin-remote-folder://open\?session=([a-f0-9]{64})&ticket=([a-f0-9]{64})\z",RegexOptions.CultureInvariant);
  if(!m.Success)throw new ArgumentException("Invalid controller launch");
  return new ControllerLaunch(m.Groups[1].Value,m.Groups[2].Value);}
 public static void Register(string executable,string registryPath=@"Software\Classes\teltelin-remote-folder"){

@@ -32,7 +32,7 @@ namespace TelteLin.WindowsSupport
         private string active;
 
         public ControllerReceiveClient()
-            : this(new Uri("wss://relay.example:2443/"),
+            : this(new Uri("wss://www.support-relay.example:2443/"),
                 Path.Combine(@"C:\lorbetia", "remote"))
         {
         }

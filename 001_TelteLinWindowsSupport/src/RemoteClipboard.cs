@@ -24,10 +24,10 @@ public static class RemoteClipboard {
     private static extern uint GetClipboardSequenceNumber();
     public const int Limit = 5000000;
     /// <summary>
-    /// 6666716 is the largest payload that can carry Limit bytes: 5000000 bytes encode to 1666667 ×
-    /// 4 = 6666668 base64 characters, plus the 48-byte header.
+    /// 6666718 is the largest payload that can carry Limit bytes: 5000000 bytes encode to 1666667 ×
+    /// 4 = 6666668 base64 characters, plus the 50-byte header.
     /// </summary>
-    public const int WireLimit = 6666716;
+    public const int WireLimit = 6666718;
     private const string Prefix = "TELTELIN-PASTE/1:";
     private const string StorePrefix = "TELTELIN-STORE/1:";
     private const string ImagePrefix = "TELTELIN-IMAGE/1:";
@@ -43,20 +43,20 @@ public static class RemoteClipboard {
     /// </summary>
     public static bool IsStore(byte[] payload) {
         RequestId(payload);
-        return Encoding.ASCII.GetString(payload, 0, 15) == StorePrefix;
+        return Encoding.ASCII.GetString(payload, 0, 17) == StorePrefix;
     }
     public static bool IsImage(byte[] payload) {
-        return payload.Length >= 48 && Encoding.ASCII.GetString(payload, 0, 15) == ImagePrefix;
+        return payload.Length >= 50 && Encoding.ASCII.GetString(payload, 0, 17) == ImagePrefix;
     }
     /// <summary>
-    /// Checks only the first 48 bytes. The 32 characters from offset 15 must be lowercase hex, so
+    /// Checks only the first 50 bytes. The 32 characters from offset 17 must be lowercase hex, so
     /// uppercase is rejected.
     /// </summary>
     public static string RequestId(byte[] payload) {
-        if (payload == null || payload.Length < 48 || payload.Length > WireLimit) throw new InvalidDataException("Invalid clipboard command size");
-        string header = Encoding.ASCII.GetString(payload, 0, 48);
-        if (!(header.StartsWith(Prefix, StringComparison.Ordinal) || header.StartsWith(StorePrefix, StringComparison.Ordinal) || header.StartsWith(ImagePrefix, StringComparison.Ordinal)) || header[47] != ':') throw new InvalidDataException("Unsupported clipboard command");
-        string id = header.Substring(15, 32); char c;
+        if (payload == null || payload.Length < 50 || payload.Length > WireLimit) throw new InvalidDataException("Invalid clipboard command size");
+        string header = Encoding.ASCII.GetString(payload, 0, 50);
+        if (!(header.StartsWith(Prefix, StringComparison.Ordinal) || header.StartsWith(StorePrefix, StringComparison.Ordinal) || header.StartsWith(ImagePrefix, StringComparison.Ordinal)) || header[49] != ':') throw new InvalidDataException("Unsupported clipboard command");
+        string id = header.Substring(17, 32); char c;
         foreach (char ch in id) { c = ch; if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) throw new InvalidDataException("Invalid clipboard request"); }
         return id;
     }
@@ -75,7 +75,7 @@ public static class RemoteClipboard {
         for (int i = 0; i < payload.Length; i++) if (payload[i] > 127) throw new InvalidDataException("Invalid clipboard command");
         RequestId(payload);
         try {
-            string base64 = Encoding.ASCII.GetString(payload, 48, payload.Length - 48);
+            string base64 = Encoding.ASCII.GetString(payload, 50, payload.Length - 50);
             var data = Convert.FromBase64String(base64);
             // The round-trip comparison rejects base64 that FromBase64String tolerates but that is
             // not canonical, such as whitespace.

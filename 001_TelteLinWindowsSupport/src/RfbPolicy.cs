@@ -91,7 +91,7 @@ public static class RfbPolicy {
                 case 6:
                     var clipboardHeader = await Read(source, 7, token).ConfigureAwait(false);
                     int clipboardLength = I32(clipboardHeader, 3);
-                    if(clipboardLength < 0 || clipboardLength > 6666716) throw new InvalidDataException("Clipboard unavailable or exceeds 5 MB");
+                    if(clipboardLength < 0 || clipboardLength > RemoteClipboard.WireLimit) throw new InvalidDataException("Clipboard unavailable or exceeds 5 MB");
                     var clipboardPayload = await Read(source, clipboardLength, token).ConfigureAwait(false);
                     // The payload is fully read before the cancellation check, so the stream stays
                     // aligned on a message boundary.
@@ -101,7 +101,7 @@ public static class RfbPolicy {
                     string action = clipboardLength <= 40 ? Encoding.ASCII.GetString(clipboardPayload) : "";
                     if(action.StartsWith("TELTELIN-RESET/", StringComparison.Ordinal))
                     {
-                        if(reset == null || !Regex.IsMatch(action, @"\ASQLPOS-RESET/1:[1-9][0-9]{0,15}\z") || !long.TryParse(action.Substring(15), out long version) || version > 9007199254740991L) throw new InvalidDataException("Invalid reset");
+                        if(reset == null || !Regex.IsMatch(action, @"\ATELTELIN-RESET/1:[1-9][0-9]{0,15}\z") || !long.TryParse(action.Substring(17), out long version) || version > 9007199254740991L) throw new InvalidDataException("Invalid reset");
                         foreach(int keycode in held)
                         {
                             var release = new byte[8];

@@ -71,7 +71,7 @@ namespace TelteLin.WindowsSupport
                         // only hears back about revisions that were actually processed.
                         await reset(permission.sessionId, revision).ConfigureAwait(false);
                         await send.WaitAsync(linked.Token).ConfigureAwait(false);
-                        try { await UacPipe.WriteAsync(pipe, new { type = "control_reset", nonce = nonce, sessionId = permission.sessionId, revision = revision }, linked.Token).ConfigureAwait(false); } finally { send.Release(); }
+                        try { await UacPipe.WriteAsync(pipe, new { command = "control_reset", nonce = nonce, sessionId = permission.sessionId, revision = revision }, linked.Token).ConfigureAwait(false); } finally { send.Release(); }
                         continue;
                     }
                     // Any message other than control_reset or ended is treated as a failure.
@@ -93,7 +93,7 @@ namespace TelteLin.WindowsSupport
             while (!token.IsCancellationRequested) try
             {
                 await send.WaitAsync(token).ConfigureAwait(false);
-                try { await UacPipe.WriteAsync(pipe, new { type = "heartbeat", nonce = nonce, sequence = ++sequence }, token).ConfigureAwait(false); } finally { send.Release(); }
+                try { await UacPipe.WriteAsync(pipe, new { command = "heartbeat", nonce = nonce, sequence = ++sequence }, token).ConfigureAwait(false); } finally { send.Release(); }
                 await Task.Delay(2000, token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { break; }

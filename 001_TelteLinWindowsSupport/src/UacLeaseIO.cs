@@ -54,7 +54,7 @@ namespace TelteLin.WindowsSupport
         public string deviceId, deviceCredential, productId, sessionId, dataToken;
         public int counterId;
         public bool controlAllowed;
-        public Enrollment Enrollment() { return new Enrollment { relayUrl = "wss://relay.example:2443/", deviceId = deviceId, deviceCredential = deviceCredential, productId = productId, counterName = "C" + counterId, capability = new string('0', 64) }; }
+        public Enrollment Enrollment() { return new Enrollment { relayUrl = "wss://www.support-relay.example:2443/", deviceId = deviceId, deviceCredential = deviceCredential, productId = productId, counterName = "C" + counterId, capability = new string('0', 64) }; }
         public ApprovedSession Permission(CancellationToken token) { return new ApprovedSession { sessionId = sessionId, dataToken = dataToken, counterId = counterId, controlAllowed = controlAllowed, cancellation = token }; }
         public void Validate()
         {

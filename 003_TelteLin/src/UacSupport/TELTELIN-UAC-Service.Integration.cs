@@ -130,7 +130,7 @@ namespace TelteLin.UacSupport
                                     .WriteAsync(pipe, new
                                         {
                                             type = "control_reset",
-                                            capture = capture,
+                                            sessionId = capture,
                                             revision = next
                                         }, lifetime.Token)
                                     .ConfigureAwait(false);
@@ -177,7 +177,7 @@ namespace TelteLin.UacSupport
                                         {
                                             type = "ready",
                                             sessionId = start.request.sessionId,
-                                            expires = expiry.ToString("o")
+                                            expiresAt = expiry.ToString("o")
                                         }, deadline.Token).GetAwaiter().GetResult();
                                 }
                             },
@@ -208,7 +208,7 @@ namespace TelteLin.UacSupport
                                 new
                                 {
                                     type = "ended",
-                                    closed = exitCode == 0
+                                    success = exitCode == 0
                                 }, ended.Token).ConfigureAwait(false);
                         }
                     }

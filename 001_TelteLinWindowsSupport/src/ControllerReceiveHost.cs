@@ -12,10 +12,6 @@ namespace TelteLin.WindowsSupport
     {
         public static void Run(ControllerLaunch launch)
         {
-            if (launch == null)
-            {
-                throw new ArgumentNullException("launch");
-            }
             Form form = null;
             Action openFolder = null;
             // Open requests arrive on the pipe thread, and only after the form is shown, so both

@@ -143,5 +143,19 @@ namespace TelteLin.Tests
             Assert.IsType<InvalidDataException>(await Client(Bytes(ClientStart, Clipboard("TELTELIN-RESET/1:0")), reset));
             Assert.Equal(new long[] { 5 }, resets);
         }
+
+        [Fact]
+        public async Task SignInScreenTakesInputWhenControlWasApproved()
+        {
+            using (var engine = new TempFolder())
+            using (var root = new TempFolder())
+            {
+                var capture = new VncSession(SettingsTests.Valid(), engine.Path, root.Path);
+                var permission = new ApprovedSession { sessionId = new string('4', 32), dataToken = new string('5', 64), controlAllowed = true };
+                // Mono cannot start the engine; its settings are written just before.
+                await Record.ExceptionAsync(() => capture.StartPrivilegedAsync(permission, "S-1-5-18", null, null, CancellationToken.None, true));
+                Assert.Contains("InputsEnabled=1", File.ReadAllLines(Path.Combine(root.Path, "engine", "ultravnc.ini")));
+            }
+        }
     }
 }

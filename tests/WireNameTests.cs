@@ -11,8 +11,8 @@ using Xunit;
 
 namespace TelteLin.Tests
 {
-    // Both ends of the UAC pipes need Windows peers, so these check that the senders write the
-    // names the broker reads.
+    // Both ends of the UAC pipes need Windows peers, and the folder receiver Windows file handles,
+    // so these check that the senders write the names the other end reads.
     public class WireNameTests
     {
         static List<string> Messages(Assembly assembly)
@@ -49,6 +49,20 @@ namespace TelteLin.Tests
                 Assert.Equal("heartbeat", message["command"]);
                 Assert.Equal(1, message["sequence"]);
             }
+        }
+
+        [Fact]
+        public void FolderReceiverAcksInTheShapeTheSenderReads()
+        {
+            // The ack is the one anonymous object that the receiver's chunk handler creates; 0x73 is newobj.
+            var handler = typeof(ControllerReceiveClient).GetNestedTypes(BindingFlags.NonPublic)
+                .Single(type => type.Name.StartsWith("<Binary>")).GetMethod("MoveNext", BindingFlags.NonPublic | BindingFlags.Instance);
+            var code = handler.GetMethodBody().GetILAsByteArray();
+            var created = Enumerable.Range(0, code.Length - 4).Where(at => code[at] == 0x73)
+                .Select(at => { try { return handler.Module.ResolveMethod(BitConverter.ToInt32(code, at + 1)); } catch (ArgumentException) { return null; } })
+                .OfType<ConstructorInfo>().Single(constructor => constructor.DeclaringType.Name.Contains("AnonymousType"));
+            var ack = FileProtocol.Control(Json.Write(created.Invoke(new object[] { "ack", new string('1', 32), 1u })));
+            Assert.Equal(1, ack["nextSequence"]);
         }
     }
 }

@@ -185,7 +185,7 @@ namespace TelteLin.WindowsSupport
                 {
                     type = "ack",
                     id = chunk.id,
-                    sequence = work.progress.NextSequence
+                    nextSequence = work.progress.NextSequence
                 }).ConfigureAwait(false);
             }
             catch (IOException)

@@ -100,9 +100,9 @@ namespace TelteLin.WindowsSupport
                     lifetime.Token.ThrowIfCancellationRequested();
                     listener.Start(1);
                     int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                    string settings = WriteSettings(permission.controlAllowed && !signIn);
+                    string settings = WriteSettings(permission.controlAllowed);
                     capture = OwnedProcess.Start(Path.Combine(engine, "winvnc.exe"),
-                        "-settings \"" + settings + "\" -run -connect 127.0.0.1::" + port, engine);
+                        "-config \"" + settings + "\" -connect 127.0.0.1::" + port + " -run", engine);
                     using (var accept = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token))
                     using (accept.Token.Register(listener.Stop))
                     {

@@ -29,6 +29,30 @@ namespace TelteLin.Tests
             Assert.IsType<NotImplementedException>(error);
         }
 
+        [Fact]
+        public void BuiltSetupVerifiesThisBuildsPackage()
+        {
+            var folder = Path.GetDirectoryName(typeof(SetupTests).Assembly.Location);
+            // The helper, the service and the three configs pass; the check stops at the pinned
+            // engine, whose files are not in this repository.
+            var error = Assert.Throws<InvalidOperationException>(() => SetupProgram.Verify(folder));
+            Assert.Contains("(engine/winvnc.exe)", error.Message);
+            using (var package = new TempFolder())
+            {
+                foreach (var name in new[] { "TELTELIN-Remote-Helper.exe", "TELTELIN-UAC-Service.exe" })
+                {
+                    File.Copy(Path.Combine(folder, name), Path.Combine(package.Path, name));
+                    File.Copy(Path.Combine(folder, name + ".config"), Path.Combine(package.Path, name + ".config"));
+                }
+                var service = Path.Combine(package.Path, "TELTELIN-UAC-Service.exe");
+                var bytes = File.ReadAllBytes(service);
+                bytes[bytes.Length / 2] ^= 1;
+                File.WriteAllBytes(service, bytes);
+                error = Assert.Throws<InvalidOperationException>(() => SetupProgram.Verify(package.Path));
+                Assert.Contains("(TELTELIN-UAC-Service.exe)", error.Message);
+            }
+        }
+
         [Theory]
         [InlineData("--install", true)]
         [InlineData("--remove", true)]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -12,6 +13,35 @@ namespace TelteLin.Tests
     public class UacRulesTests
     {
         static readonly string Nonce = new string('a', 64);
+
+        [Fact]
+        public void InstalledFileMatchesTheHashItsRecordHolds()
+        {
+            using (var folder = new TempFolder())
+            {
+                var previous = Environment.CurrentDirectory;
+                // Mono has no Program Files folder, so Root is relative to the current directory.
+                Environment.CurrentDirectory = folder.Path;
+                try
+                {
+                    Directory.CreateDirectory(UacInstallation.Root);
+                    var service = Path.Combine(UacInstallation.Root, "TELTELIN-UAC-Service.exe");
+                    File.WriteAllText(service, "this build's service");
+                    File.WriteAllText(Path.Combine(UacInstallation.Root, "extra.exe"), "this build's service");
+                    var hash = UacInstallation.Hash(service);
+                    var record = new UacInstallRecord { files = new Dictionary<string, string> { { "TELTELIN-UAC-Service.exe", hash }, { "extra.exe", hash } } };
+                    Assert.True(UacInstallation.FileMatches(record, "TELTELIN-UAC-Service.exe"));
+                    // A record cannot vouch for a file the release does not name.
+                    Assert.False(UacInstallation.FileMatches(record, "extra.exe"));
+                    File.AppendAllText(service, ", changed");
+                    Assert.False(UacInstallation.FileMatches(record, "TELTELIN-UAC-Service.exe"));
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = previous;
+                }
+            }
+        }
 
         [Fact]
         public void LeaseLivesOnOrderedHeartbeatsUntilApprovalEnds()

@@ -77,6 +77,12 @@ namespace TelteLin.WindowsSupport
             Width = 240,
             Height = 34
         };
+        readonly Button remove = new Button
+        {
+            Text = "Remove UAC support",
+            Width = 240,
+            Height = 34
+        };
         readonly PosUpdatePanel posUpdate;
         internal Func<Task> StartupChanged;
         internal Func<bool?> RemoteSignInState;
@@ -308,11 +314,17 @@ namespace TelteLin.WindowsSupport
                 Padding = new Padding(12, 2, 0, 2)
             };
             setupPanel.Controls.Add(install);
+            setupPanel.Controls.Add(remove);
             setupPanel.Controls.Add(shortcut);
             install.Enabled = setup != null;
             install.Click += delegate
             {
                 ConfigureUac(true);
+            };
+            remove.Enabled = setup != null;
+            remove.Click += delegate
+            {
+                ConfigureUac(false);
             };
             uacState.Text = UacSetupUi.Status();
             posUpdate = new PosUpdatePanel(null, null);
@@ -444,6 +456,7 @@ namespace TelteLin.WindowsSupport
             signIn.Enabled = false;
             runWithWindows.Enabled = false;
             install.Enabled = false;
+            remove.Enabled = false;
             try
             {
                 await ChangeRemoteSignIn(value);
@@ -459,6 +472,7 @@ namespace TelteLin.WindowsSupport
                 // it in its own finally.
                 runWithWindows.Enabled = !savingStartup;
                 install.Enabled = setup != null;
+                remove.Enabled = setup != null;
                 RefreshSignInOption();
             }
         }
@@ -477,6 +491,7 @@ namespace TelteLin.WindowsSupport
             }
             uacBusy = true;
             install.Enabled = false;
+            remove.Enabled = false;
             uacState.Text = "Working on UAC support...";
             UpdateStatus();
             RefreshSignInOption();
@@ -496,6 +511,7 @@ namespace TelteLin.WindowsSupport
             {
                 uacBusy = false;
                 install.Enabled = true;
+                remove.Enabled = true;
                 UpdateStatus();
                 RefreshSignInOption();
             }

@@ -71,14 +71,16 @@ namespace TelteLin.WindowsSupport
 
         public static bool FileMatches(UacInstallRecord record, string relativePath)
         {
-            string recorded, released;
+            string recorded;
             // Only paths in the release list can match, so a record cannot vouch for a file the
-            // release never shipped, nor point outside Root.
+            // release never shipped, nor point outside Root. The hash is the record's: the setup
+            // verified the package against its own list before writing it, and the helper cannot
+            // carry its own hash.
             if (record == null || record.files == null || relativePath == null
-                || !ReleaseHashes.Files.TryGetValue(relativePath, out released)
-                || !record.files.TryGetValue(relativePath, out recorded) || recorded != released) return false;
+                || !ReleaseHashes.Files.ContainsKey(relativePath)
+                || !record.files.TryGetValue(relativePath, out recorded) || recorded == null) return false;
             // Keys use forward slashes; DirectorySeparatorChar is the backslash on Windows.
-            return Hash(Path.Combine(Root, relativePath.Replace('/', Path.DirectorySeparatorChar))) == released;
+            return Hash(Path.Combine(Root, relativePath.Replace('/', Path.DirectorySeparatorChar))) == recorded;
         }
 
         public static string Hash(string path)
@@ -121,6 +123,9 @@ namespace TelteLin.WindowsSupport
                     var inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
                     security.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
                     security.AddAccessRule(new FileSystemAccessRule(Administrators, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+                    // The installed helper runs as the signed-in user, who must read and start it.
+                    if (string.Equals(path, Root, StringComparison.OrdinalIgnoreCase))
+                        security.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.ReadAndExecute, inherit, PropagationFlags.None, AccessControlType.Allow));
                     Directory.CreateDirectory(path, security);
                 }
                 var info = new DirectoryInfo(path);
@@ -169,11 +174,12 @@ namespace TelteLin.WindowsSupport
                 // release-matching binary; the identity pins its account and session.
                 if (!string.Equals(ImagePath(pid), Path.Combine(Root, exeName), StringComparison.OrdinalIgnoreCase)
                     || !FileMatches(record, exeName)) return false;
+                // Session 0 means the service itself. A standard user cannot open its SYSTEM token,
+                // so the SCM's word stands for the account: the running pid of the installed
+                // LocalSystem service, not another SYSTEM copy of the same file.
+                if (session == 0) return sid == "S-1-5-18" && UacScm.OwnsProcess(pid);
                 var identity = UacNative.Identity(pid);
-                // Session 0 means the service itself, which must also be the process the SCM
-                // reports for the installed service, not another SYSTEM copy of the same file.
-                return identity != null && identity.sid == sid && identity.session == session
-                    && (session != 0 || UacScm.OwnsProcess(pid));
+                return identity != null && identity.sid == sid && identity.session == session;
             }
             catch { return false; }
         }

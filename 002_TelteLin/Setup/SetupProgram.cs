@@ -24,6 +24,10 @@ namespace TelteLin.UacSupport
         // Shipped beside the release files but outside their hashes; the installed helper needs
         // them to run this setup again.
         static readonly string[] Companions = { "TELTELIN-UAC-Setup.exe", "manifest.json" };
+        // The release list as this build ships it: the pinned engine hashes, and this build's
+        // hashes of the helper, the service and the configs, which the build writes into BuiltHashes.
+        static readonly Dictionary<string, string> Release = ReleaseHashes.Files.ToDictionary(file => file.Key,
+            file => BuiltHashes.Files.TryGetValue(file.Key, out var built) ? built : file.Value);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool MoveFileEx(string existing, string replacement, int flags);
@@ -114,13 +118,7 @@ namespace TelteLin.UacSupport
         static void Install(string owner)
         {
             var source = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (var file in ReleaseHashes.Files)
-            {
-                if (UacInstallation.Hash(Local(source, file.Key)) != file.Value)
-                {
-                    throw new InvalidOperationException("The helper package failed verification (" + file.Key + "). Extract the complete current package again.");
-                }
-            }
+            Verify(source);
             if (UacScm.Exists())
             {
                 UacScm.StopForUpdate();
@@ -150,7 +148,7 @@ namespace TelteLin.UacSupport
             {
                 ownerSid = owner,
                 version = Version,
-                files = new Dictionary<string, string>(ReleaseHashes.Files)
+                files = new Dictionary<string, string>(Release)
             };
             var target = Path.Combine(root, UacInstallation.RecordName);
             var temp = Path.Combine(root, Guid.NewGuid().ToString("N") + ".tmp");
@@ -167,6 +165,17 @@ namespace TelteLin.UacSupport
             }
             UacScm.Install(owner);
             UacScm.Start();
+        }
+
+        internal static void Verify(string source)
+        {
+            foreach (var file in Release)
+            {
+                if (UacInstallation.Hash(Local(source, file.Key)) != file.Value)
+                {
+                    throw new InvalidOperationException("The helper package failed verification (" + file.Key + "). Extract the complete current package again.");
+                }
+            }
         }
 
         static void Remove()

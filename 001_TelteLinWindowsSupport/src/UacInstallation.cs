@@ -169,15 +169,15 @@ namespace TelteLin.WindowsSupport
         {
             try
             {
-                if (record == null || exeName == null) return false;
+                if (record == null || exeName == null || !FileMatches(record, exeName)) return false;
+                // Session 0 means the service itself. A standard user can open neither the SYSTEM
+                // process nor its token, so the SCM's word stands for the image and the account: the
+                // running pid of the LocalSystem service at the exact Root command path.
+                if (session == 0) return sid == "S-1-5-18" && UacScm.OwnsProcess(pid);
                 // The image path and the file hash together pin the peer to the installed,
                 // release-matching binary; the identity pins its account and session.
-                if (!string.Equals(ImagePath(pid), Path.Combine(Root, exeName), StringComparison.OrdinalIgnoreCase)
-                    || !FileMatches(record, exeName)) return false;
-                // Session 0 means the service itself. A standard user cannot open its SYSTEM token,
-                // so the SCM's word stands for the account: the running pid of the installed
-                // LocalSystem service, not another SYSTEM copy of the same file.
-                if (session == 0) return sid == "S-1-5-18" && UacScm.OwnsProcess(pid);
+                if (!string.Equals(ImagePath(pid), Path.Combine(Root, exeName), StringComparison.OrdinalIgnoreCase))
+                    return false;
                 var identity = UacNative.Identity(pid);
                 return identity != null && identity.sid == sid && identity.session == session;
             }
@@ -186,8 +186,8 @@ namespace TelteLin.WindowsSupport
 
         static string ImagePath(int pid)
         {
-            // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION, which is granted even for SYSTEM
-            // processes queried from a standard user.
+            // 0x1000 is PROCESS_QUERY_LIMITED_INFORMATION. A SYSTEM process grants it only to SYSTEM
+            // and elevated Administrators, so VerifyPeer never asks it of the session-0 service.
             var process = OpenProcess(0x1000, false, pid);
             if (process == IntPtr.Zero) throw new Win32Exception();
             try

@@ -153,7 +153,9 @@ namespace TelteLin.WindowsSupport
             security.SetAccessRuleProtection(true, false);
             security.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new FileSystemAccessRule(Administrators, FileSystemRights.FullControl, AccessControlType.Allow));
-            security.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
+            // Only the files in Root are read by the signed-in user's helper; Runtime files stay private.
+            if (string.Equals(Path.GetDirectoryName(path), Root, StringComparison.OrdinalIgnoreCase))
+                security.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
             File.SetAccessControl(path, security);
         }
 

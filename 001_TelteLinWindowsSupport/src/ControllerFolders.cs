@@ -20,7 +20,7 @@ public static void Open(string company,string counter){
 // The lease is held only while Explorer is started.
 using(new FileDirectoryLease(folder))
  {
- Process.Start(ExplorerStartInfo(folder));
+ using(Process.Start(ExplorerStartInfo(folder))){}
  }
 }
 }}

@@ -98,7 +98,7 @@ namespace TelteLin.WindowsSupport
                         .AddSeconds(5));
                 // Cancelling at the expiry ends the receive loop and any pending send once the
                 // session lapses.
-                lifetime.CancelAfter(expiresAt - DateTimeOffset.UtcNow);
+                lifetime.CancelAfter(TimeSpan.FromTicks(Math.Max(0, (expiresAt - DateTimeOffset.UtcNow).Ticks)));
                 ReceivedFolder = Path.Combine(baseRoot,
                     FileProtocol.SafeComponent(CompanyName, 80) + " - " +
                     FileProtocol.SafeComponent(CounterName, 80),
@@ -163,6 +163,7 @@ namespace TelteLin.WindowsSupport
                 queue.Clear();
                 if (socket != null)
                     socket.Abort();
+                lifetime.Dispose();
             }
         }
 

@@ -377,7 +377,15 @@ namespace TelteLin.WindowsSupport
             });
             menu.Items.Add("Disable Remote Control", null, delegate
             {
-                enable(false);
+                try
+                {
+                    enable(false);
+                }
+                catch
+                {
+                    UpdateStatus();
+                    MessageBox.Show(this, "Unable to change Remote Control. Check the helper status.", "TELTELIN");
+                }
             });
             menu.Items.Add("Exit", null, delegate
             {

@@ -73,7 +73,10 @@ namespace TelteLin.WindowsSupport
             // Prefixing can push the length past maxUnits, hence the final clamp; for example, 80
             // units plus the prefix gives 81, cut back to 80.
             if (Reserved.IsMatch(safe)) safe = "_" + safe;
-            return safe.Length <= maxUnits ? safe : safe.Substring(0, maxUnits);
+            if (safe.Length <= maxUnits) return safe;
+            // Like the first cut, the clamp must not leave an orphan high surrogate, a dot or a space last.
+            safe = safe.Substring(0, char.IsHighSurrogate(safe[maxUnits - 1]) ? maxUnits - 1 : maxUnits);
+            return safe.TrimEnd(' ', '.');
         }
 
         public static FileOffer Offer(FileOffer offer)

@@ -727,7 +727,9 @@ namespace TelteLin.WindowsSupport
                 {
                     UseShellExecute = true
                 };
-                Process.Start(startInfo);
+                using (Process.Start(startInfo))
+                {
+                }
             }
         }
 

@@ -24,6 +24,8 @@ namespace TelteLin.WindowsSupport
         readonly Label message = new Label { Dock = DockStyle.Top, Height = 48, Padding = new Padding(0, 6, 0, 0) };
         readonly Timer timer = new Timer { Interval = 300 };
         bool working, closing, refreshing;
+        // The last failed lookup of the installed editions; RefreshState shows it in place of the update state.
+        string lookupError;
 
         public PosUpdatePanel(PosUpdates updates = null, Action<string> prompt = null)
         {
@@ -75,8 +77,9 @@ namespace TelteLin.WindowsSupport
                     else if (item.Edition == "teltelin7fb" && fb.Tag == null) fb.Tag = item;
                 editionTip.SetToolTip(retail, retail.Tag == null ? "Retail Version is not installed" : retail.Tag.ToString());
                 editionTip.SetToolTip(fb, fb.Tag == null ? "F&B Version is not installed" : fb.Tag.ToString());
+                lookupError = null;
             }
-            catch (Exception e) { message.Text = e.Message; }
+            catch (Exception e) { message.Text = lookupError = e.Message; }
         }
 
         internal void SelectEdition(string posEdition)
@@ -99,7 +102,7 @@ namespace TelteLin.WindowsSupport
                 // are looked up again before reporting it missing.
                 if (Selected == null) Reload();
                 var selected = Selected;
-                if (selected == null) { prompt(selectedButton.Text + " is not installed on this PC. Install it before checking for an update."); return; }
+                if (selected == null) { prompt(lookupError ?? selectedButton.Text + " is not installed on this PC. Install it before checking for an update."); return; }
                 var cooldown = updates.CooldownMessage(selected);
                 if (cooldown != null) { prompt(cooldown); return; }
                 working = true; RefreshState();
@@ -146,7 +149,7 @@ namespace TelteLin.WindowsSupport
             try
             {
                 var state = updates.State;
-                message.Text = state.Message;
+                message.Text = lookupError ?? state.Message;
                 download.Enabled = !working && !state.Busy;
                 install.Enabled = !working && !state.Busy && Matches(state);
                 install.Visible = state.Ready != null;

@@ -279,7 +279,8 @@ namespace TelteLin.WindowsSupport
                 if (record == null) return "UAC support is not installed. Administrator dialogs need local approval.";
                 // The install record belongs to one SID, and only that user gets the status text
                 // that follows.
-                if (record.ownerSid != WindowsIdentity.GetCurrent().User.Value) return "UAC support belongs to another Windows user.";
+                using (var identity = WindowsIdentity.GetCurrent())
+                    if (record.ownerSid != identity.User.Value) return "UAC support belongs to another Windows user.";
                 return UacClient.Available() ? "UAC support installed. Approved sessions include administrator dialogs."
                     : "UAC support needs the current installed helper. Exit the old helper and reopen it.";
             }

@@ -264,9 +264,14 @@ namespace TelteLin.WindowsSupport
                 native.Stop(id);
                 Ui(() =>
                 {
-                    foreach (var prompt in new System.Collections.Generic.List<ApprovalForm>(prompts.Values))
+                    foreach (var prompt in new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, ApprovalForm>>(prompts))
                     {
-                        prompt.Close();
+                        // Closing declines, so only windows whose join no longer pends close; one of a
+                        // later capture, requested before this ran, stays for the customer to answer.
+                        if (!session.IsPending(prompt.Key))
+                        {
+                            prompt.Value.Close();
+                        }
                     }
                 });
                 var worker = files;

@@ -65,7 +65,7 @@ namespace TelteLin.UacSupport
                 {
                     // The pipe is created for the owner's SID, and the token registration disposes
                     // it so a pending WaitForConnectionAsync exits when the service stops.
-                    using (NamedPipeServerStream pipe = UacPipe.Create("TELTELIN.Uac.BootPresence.v1", record.ownerSid))
+                    using (NamedPipeServerStream pipe = UacPipe.Create(BootPresence.PipeName, record.ownerSid))
                     {
                         using (lifetime.Token.Register(() => pipe.Dispose()))
                         {

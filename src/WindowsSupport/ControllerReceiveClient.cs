@@ -66,7 +66,7 @@ namespace TelteLin.WindowsSupport
                 await socket.ConnectAsync(new Uri(origin,
                     "/files/controller?ticket=" + launch.Ticket),
                     lifetime.Token).ConfigureAwait(false);
-                string line = await SocketIO.ReadTextAsync(socket, 8192, lifetime.Token)
+                string line = await SocketIO.ReadTextAsync(socket, FileProtocol.ControlSize, lifetime.Token)
                     .ConfigureAwait(false);
                 Dictionary<string, object> hello =
                     Json.Read<Dictionary<string, object>>(line);
@@ -137,7 +137,7 @@ namespace TelteLin.WindowsSupport
                             if (text.Length + result.Count >
                                 (result.MessageType ==
                                     WebSocketMessageType.Text
-                                    ? 8192
+                                    ? FileProtocol.ControlSize
                                     : 65560))
                                 throw new IOException(
                                     "Oversize controller file frame");
@@ -214,7 +214,7 @@ namespace TelteLin.WindowsSupport
             if (type == "offer")
             {
                 // A repeated id, or a 21st pending file, is rejected and ends the session.
-                FileProtocol.Require(!works.ContainsKey(id) && works.Count < 20);
+                FileProtocol.Require(!works.ContainsKey(id) && works.Count < FileProtocol.QueueLimit);
                 works.Add(id, new Work
                 {
                     offer = FileProtocol.Offer(new FileOffer
@@ -222,7 +222,7 @@ namespace TelteLin.WindowsSupport
                         id = id,
                         name = (string)message["name"],
                         size = FileProtocol.Number(message["size"],
-                            1073741824L)
+                            FileProtocol.MaxFile)
                     })
                 });
                 // Offers are queued and taken one at a time; Next starts this one only if nothing

@@ -198,7 +198,7 @@ namespace TelteLin.WindowsSupport
             };
             Label version = new Label
             {
-                Text = "2026-11 version 1.3.24",
+                Text = HelperVersion.Display,
                 Dock = DockStyle.Top,
                 Height = 22,
                 TextAlign = ContentAlignment.MiddleRight,
@@ -231,7 +231,7 @@ namespace TelteLin.WindowsSupport
                 Height = 22,
                 Padding = new Padding(16, 0, 12, 0),
                 AutoEllipsis = true,
-                Text = savedFolder == null ? "C:\\lorbetia\\remote" : savedFolder()
+                Text = savedFolder == null ? SavedFileFolder.DefaultRoot : savedFolder()
             };
             // The path label ellipsizes long text, so the tooltip holds the full path.
             folderTip.SetToolTip(folderPath, folderPath.Text);

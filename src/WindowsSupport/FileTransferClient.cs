@@ -20,7 +20,7 @@ namespace TelteLin.WindowsSupport {
     private string error;
     public event Action<FileTransferSnapshot> Changed;
     public event Action ShowRequested;
-    public FileTransferClient(FileStore store = null) { this.store = store ?? new FileStore(() => "C:\\lorbetia\\remote"); }
+    public FileTransferClient(FileStore store = null) { this.store = store ?? new FileStore(() => SavedFileFolder.DefaultRoot); }
     public string ReceivedFolder { get { return session == null ? null : store.Folder(session.companyName, session.counterName, "received"); } }
     public FileTransferSnapshot Snapshot() {
       lock(gate) return new FileTransferSnapshot(works.Values.Select(w => new FileTransferRow(w.offer.id, w.offer.name, w.outgoing ? "Sent" : "Received", w.bytes, w.offer.size, w.state, w.error)).ToList(), ready, error);
@@ -49,7 +49,7 @@ namespace TelteLin.WindowsSupport {
       try {
         await socket.ConnectAsync(new Uri(relay, "/files/device"), lifetime.Token).ConfigureAwait(false);
         await Send(new { type = "files", version = 1, deviceCredential = enrollment.deviceCredential, sessionId = context.sessionId, token = context.token }).ConfigureAwait(false);
-        string line = await SocketIO.ReadTextAsync(socket, 8192, lifetime.Token).ConfigureAwait(false);
+        string line = await SocketIO.ReadTextAsync(socket, FileProtocol.ControlSize, lifetime.Token).ConfigureAwait(false);
         Dictionary<string, object> ready = Json.Read<Dictionary<string, object>>(line);
         FileProtocol.Require((string)ready["type"] == "file_ready" && (string)ready["sessionId"] == context.sessionId && (string)ready["companyName"] == context.companyName && (string)ready["counterName"] == context.counterName);
         // The sweep starts only after the relay has confirmed this session and site.
@@ -59,7 +59,7 @@ namespace TelteLin.WindowsSupport {
           // Each message is reassembled before it is handled. Text frames are capped at 8192
           // bytes, and binary frames at the size of the receive buffer, so a whole chunk fits. A
           // Close frame or an oversized message ends the session through the generic catch.
-          using (MemoryStream frame = new MemoryStream()) { WebSocketReceiveResult result; while (true) { result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), lifetime.Token).ConfigureAwait(false); if (result.MessageType == WebSocketMessageType.Close) throw new IOException("File channel closed"); if (frame.Length + result.Count > (result.MessageType == WebSocketMessageType.Text ? 8192 : 65560)) throw new IOException("Oversize file frame"); frame.Write(buffer, 0, result.Count); if (result.EndOfMessage) break; } await Handle(result.MessageType, frame.ToArray()).ConfigureAwait(false); }
+          using (MemoryStream frame = new MemoryStream()) { WebSocketReceiveResult result; while (true) { result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), lifetime.Token).ConfigureAwait(false); if (result.MessageType == WebSocketMessageType.Close) throw new IOException("File channel closed"); if (frame.Length + result.Count > (result.MessageType == WebSocketMessageType.Text ? FileProtocol.ControlSize : 65560)) throw new IOException("Oversize file frame"); frame.Write(buffer, 0, result.Count); if (result.EndOfMessage) break; } await Handle(result.MessageType, frame.ToArray()).ConfigureAwait(false); }
         }
       } catch (OperationCanceledException) {}
       catch { error = "File transfer disconnected. Reconnect the remote session to retry."; }
@@ -77,7 +77,7 @@ namespace TelteLin.WindowsSupport {
         foreach (string path in paths) {
           // The limit is checked per file. Files earlier in the same call stay queued when a later
           // one hits the limit.
-          if (works.Values.Count(item => item.outgoing && !Terminal(item)) >= 20) throw new IOException("Queue limit is 20 files");
+          if (works.Values.Count(item => item.outgoing && !Terminal(item)) >= FileProtocol.QueueLimit) throw new IOException("Queue limit is 20 files");
           FileSend source = store.OpenSend(path); Work w = new Work { outgoing = true, source = source, offer = new FileOffer{id=Guid.NewGuid().ToString("N"), name=source.Name, size=source.Stream.Length}, state="Queued" };
           Prune(); works.Add(w.offer.id, w); Offer(w);
         }
@@ -104,7 +104,7 @@ namespace TelteLin.WindowsSupport {
       if (type == "show_panel") { lock(gate) { if (!ready || disposed || lifetime == null || lifetime.IsCancellationRequested) return; } Action h = ShowRequested; if (h != null) h(); return; }
       // A late cancel or error for a file that is already finished is ignored. Any other frame for
       // a terminal file throws and drops the whole channel.
-      string id = (string)meta["id"]; lock(gate) { if (type=="offer") { FileProtocol.Require(!works.ContainsKey(id) && works.Values.Count(x=>!x.outgoing && !Terminal(x))<20); w = new Work { offer = FileProtocol.Offer(new FileOffer { id=id, name=(string)meta["name"], size=FileProtocol.Number(meta["size"], 1073741824L) }) }; Prune(); works.Add(id, w); } else { FileProtocol.Require(works.TryGetValue(id, out w)); if (Terminal(w)) { if (w.cancelled || type=="cancel" || type=="error") return; throw new IOException("Stale file frame"); } } w.last = DateTime.UtcNow.Ticks; }
+      string id = (string)meta["id"]; lock(gate) { if (type=="offer") { FileProtocol.Require(!works.ContainsKey(id) && works.Values.Count(x=>!x.outgoing && !Terminal(x))<FileProtocol.QueueLimit); w = new Work { offer = FileProtocol.Offer(new FileOffer { id=id, name=(string)meta["name"], size=FileProtocol.Number(meta["size"], FileProtocol.MaxFile) }) }; Prune(); works.Add(id, w); } else { FileProtocol.Require(works.TryGetValue(id, out w)); if (Terminal(w)) { if (w.cancelled || type=="cancel" || type=="error") return; throw new IOException("Stale file frame"); } } w.last = DateTime.UtcNow.Ticks; }
       if (type == "offer") { await NextReceive().ConfigureAwait(false); Publish(); return; }
       if (type == "cancel" || type == "error") { Fail(w, type=="cancel" ? "CANCELLED" : (string)meta["code"], false); await NextReceive().ConfigureAwait(false); return; }
       if (type == "accept") {
@@ -139,7 +139,7 @@ namespace TelteLin.WindowsSupport {
     private async Task Wait(Work w, Func<bool> condition) {
       // The timeout counts from the last activity on this file, not from the start of the wait. It
       // polls every 10 ms and also stops on session end or on cancelling this file.
-      while (true) { lifetime.Token.ThrowIfCancellationRequested(); w.cancel.Token.ThrowIfCancellationRequested(); lock(gate) { if (condition()) return; if (DateTime.UtcNow.Ticks - w.last > TimeSpan.FromMilliseconds(45000).Ticks) throw new IOException("Transfer timed out"); } await Task.Delay(10, w.cancel.Token).ConfigureAwait(false); }
+      while (true) { lifetime.Token.ThrowIfCancellationRequested(); w.cancel.Token.ThrowIfCancellationRequested(); lock(gate) { if (condition()) return; if (DateTime.UtcNow.Ticks - w.last > TimeSpan.FromMilliseconds(FileProtocol.IdleMs).Ticks) throw new IOException("Transfer timed out"); } await Task.Delay(10, w.cancel.Token).ConfigureAwait(false); }
     }
     private async Task SendFile(Work w) {
       try {
@@ -147,12 +147,12 @@ namespace TelteLin.WindowsSupport {
           w.target = store.BeginArchive(session.companyName, session.counterName, w.offer);
           // The offered size drives the loop. A source that ends early throws instead of sending a
           // short file.
-          byte[] buffer = new byte[65536]; long remaining = w.offer.size;
+          byte[] buffer = new byte[FileProtocol.ChunkSize]; long remaining = w.offer.size;
           while (remaining > 0) {
             // At most 4 chunks may be sent but not yet acknowledged. The unsigned subtraction
             // holds because an ack is never accepted past the current sequence. For example, with
             // sequence 7 and ack 3 the gap is 4, so sending waits.
-            await Wait(w, () => w.sequence - w.ack < 4u).ConfigureAwait(false);
+            await Wait(w, () => w.sequence - w.ack < FileProtocol.Window).ConfigureAwait(false);
             int amount = w.source.Stream.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining)); if (amount <= 0) throw new IOException("Source changed");
             byte[] bytes = new byte[amount]; Buffer.BlockCopy(buffer, 0, bytes, 0, amount); w.target.Write(bytes); digest.TransformBlock(bytes, 0, amount, null, 0);
             uint sequence; lock(gate) { sequence = w.sequence++; w.bytes += amount; w.last = DateTime.UtcNow.Ticks; }
@@ -177,7 +177,7 @@ namespace TelteLin.WindowsSupport {
     private async Task Sweep() {
       // This runs every second. Any accepted, unfinished file idle for over 45 s fails, and then
       // the next pending receive is tried.
-      while(!lifetime.IsCancellationRequested) { await Task.Delay(1000, lifetime.Token).ConfigureAwait(false); Work[] stale; lock(gate){ stale=(from w in works.Values where w.accepted && !w.complete && !Terminal(w) && DateTime.UtcNow.Ticks-w.last>TimeSpan.FromMilliseconds(45000).Ticks select w).ToArray(); } foreach(Work w in stale) Fail(w,"TIMED_OUT",true); await NextReceive().ConfigureAwait(false); }
+      while(!lifetime.IsCancellationRequested) { await Task.Delay(1000, lifetime.Token).ConfigureAwait(false); Work[] stale; lock(gate){ stale=(from w in works.Values where w.accepted && !w.complete && !Terminal(w) && DateTime.UtcNow.Ticks-w.last>TimeSpan.FromMilliseconds(FileProtocol.IdleMs).Ticks select w).ToArray(); } foreach(Work w in stale) Fail(w,"TIMED_OUT",true); await NextReceive().ConfigureAwait(false); }
     }
     /// <summary>
     /// The lock covers only the lookup. An unknown id is ignored.

@@ -211,7 +211,6 @@ namespace TelteLin.WindowsSupport
 
         private void Download(InstalledPos selected)
         {
-            const long maxSize = 1073741824L;
             string partial = null;
             string ready = null;
             using (CancellationTokenSource cancel =
@@ -239,7 +238,7 @@ namespace TelteLin.WindowsSupport
                             // A Length below zero means the size is unknown and is allowed
                             // through; zero, or more than 1 GiB (1073741824 bytes), is rejected
                             // before writing.
-                            if (response.Length > maxSize || response.Length == 0)
+                            if (response.Length > PosUpdatePolicy.MaxBytes || response.Length == 0)
                             {
                                 throw new InvalidOperationException("The TELTELIN installer size is invalid.");
                             }
@@ -258,7 +257,7 @@ namespace TelteLin.WindowsSupport
                                     total += read;
                                     // Enforced while streaming so that a response of unknown
                                     // length still cannot grow past 1 GiB on disk.
-                                    if (total > maxSize)
+                                    if (total > PosUpdatePolicy.MaxBytes)
                                     {
                                         throw new InvalidOperationException("The TELTELIN installer is too large.");
                                     }

@@ -283,9 +283,9 @@ namespace TelteLin.WindowsSupport
             {
                 var boundary = Process.GetCurrentProcess().SessionId;
                 // The agent exits without connecting unless the sign-in state of its own session
-                // is the default value.
+                // is Allowed.
                 if (UacDesktop.SignInState(boundary, record.ownerSid) !=
-                    default(UacDesktopState)) return;
+                    UacDesktopState.Allowed) return;
                 await pipe.ConnectAsync(5000, lifetime.Token).ConfigureAwait(false);
                 // A server ID check of 0 matches the broker side, which uses the same check when
                 // calling the service.

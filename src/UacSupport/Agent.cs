@@ -43,14 +43,14 @@ namespace TelteLin.UacSupport
                             // The broker is checked before any message is read from it, so an
                             // unverified peer never supplies a request.
                             if (!UacInstallation.VerifyPeer(record,
-                                TelteLin.WindowsSupport.UacPipe.ServerId(pipe),
+                                UacPipe.ServerId(pipe),
                                 "TELTELIN-UAC-Service.exe", "S-1-5-18", 0))
                             {
                                 throw new InvalidOperationException(
                                     "Untrusted broker");
                             }
-                            start = TelteLin.WindowsSupport.Json.Read<AgentStart>(
-                                await TelteLin.WindowsSupport.UacPipe.ReadAsync(pipe,
+                            start = Json.Read<AgentStart>(
+                                await UacPipe.ReadAsync(pipe,
                                     handshake.Token).ConfigureAwait(false));
                             start.request.Validate();
                             // The request must name the install owner and this process's own
@@ -81,10 +81,10 @@ namespace TelteLin.UacSupport
                         {
                             while (true)
                             {
-                                string command = await TelteLin.WindowsSupport.UacPipe.ReadAsync(
+                                string command = await UacPipe.ReadAsync(
                                     pipe, connection.Token).ConfigureAwait(false);
                                 Dictionary<string, object> message =
-                                    TelteLin.WindowsSupport.Json.Read<Dictionary<string, object>>(
+                                    Json.Read<Dictionary<string, object>>(
                                     command);
                                 lock (resetGate)
                                 {
@@ -126,7 +126,7 @@ namespace TelteLin.UacSupport
                             }
                             try
                             {
-                                await TelteLin.WindowsSupport.UacPipe
+                                await UacPipe
                                     .WriteAsync(pipe, new
                                         {
                                             type = "control_reset",
@@ -158,8 +158,8 @@ namespace TelteLin.UacSupport
                         };
                         // Polls the desktop state every 2000 ms against the same session and owner
                         // checked at start.
-                        guard = new TelteLin.WindowsSupport.UacStreamGuard(() =>
-                                TelteLin.WindowsSupport.UacDesktop.State(start.session,
+                        guard = new UacStreamGuard(() =>
+                                UacDesktop.State(start.session,
                                     start.ownerSid),
                                 lifetime, 2000);
                         engine = session.StartPrivilegedAsync(
@@ -172,7 +172,7 @@ namespace TelteLin.UacSupport
                                 {
                                     // Runs synchronously inside the engine callback, bounded to
                                     // three seconds so a stalled pipe cannot hold the engine.
-                                    TelteLin.WindowsSupport.UacPipe.WriteAsync(pipe,
+                                    UacPipe.WriteAsync(pipe,
                                         new
                                         {
                                             type = "ready",
@@ -204,7 +204,7 @@ namespace TelteLin.UacSupport
                         using (CancellationTokenSource ended =
                             new CancellationTokenSource(2000))
                         {
-                            await TelteLin.WindowsSupport.UacPipe.WriteAsync(pipe,
+                            await UacPipe.WriteAsync(pipe,
                                 new
                                 {
                                     type = "ended",

@@ -186,7 +186,7 @@ namespace TelteLin.WindowsSupport
             string request = message.ContainsKey("commandId") ? message["commandId"] as string : null;
             // A result is sent only for a participant that passes Enrollment.Token and for a
             // 32-character lowercase hex commandId.
-            Action<bool> send = delegate(bool ok) { if (Enrollment.Token(participant) && request != null && System.Text.RegularExpressions.Regex.IsMatch(request, "\\A[a-f0-9]{32}\\z")) { Send(c, new { type="system_action_result", commandId=request, participantId=participant, ok=ok }); } };
+            Action<bool> send = delegate(bool ok) { if (Enrollment.Token(participant) && request != null && Regex.IsMatch(request, "\\A[a-f0-9]{32}\\z")) { Send(c, new { type="system_action_result", commandId=request, participantId=participant, ok=ok }); } };
             TimeSpan actionDuration;
             // Before logon, system actions are always refused. So is an unsupported action or an
             // expiry outside the window.

@@ -95,7 +95,7 @@ public static class RemoteClipboard {
         if (PngInt(data, 8) != 13 || Encoding.ASCII.GetString(data, 12, 4) != "IHDR" || width <= 0 || height <= 0 || (long)width * height > 25000000L) throw new InvalidDataException("Clipboard PNG dimensions are invalid or exceed 25 megapixels");
         try {
             using (var stream = new MemoryStream(data, false))
-            using (var decoded = System.Drawing.Image.FromStream(stream, false, true)) {
+            using (var decoded = Image.FromStream(stream, false, true)) {
                 // The decoded image must be PNG and match the header dimensions that were checked
                 // above.
                 if (!ImageFormat.Png.Equals(decoded.RawFormat) || decoded.Width != width || decoded.Height != height) throw new InvalidDataException("Invalid clipboard PNG");

@@ -77,7 +77,7 @@ namespace TelteLin.WindowsSupport
         public LocalControl(string name, Func<string> capability, Func<ControlRequest, ControlResponse> handle)
         { this.name = name; this.capability = capability; this.handle = handle; }
 
-        public async Task RunAsync(System.Threading.CancellationToken token)
+        public async Task RunAsync(CancellationToken token)
         {
             var security = new PipeSecurity();
             // Protection is on and inherited rules are dropped, so the only rule is full control
@@ -100,7 +100,7 @@ namespace TelteLin.WindowsSupport
                         linked.CancelAfter(5000);
                         using (var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, true))
                         {
-                            string request = await System.Threading.Tasks.Task.Run(() => ReadLine(reader)).ConfigureAwait(false);
+                            string request = await Task.Run(() => ReadLine(reader)).ConfigureAwait(false);
                             ControlResponse response;
                             ControlRequest message = null;
                             try
@@ -132,7 +132,7 @@ namespace TelteLin.WindowsSupport
                 catch (ArgumentException) { }
             }
         }
-        public static string ReadLine(System.IO.TextReader reader)
+        public static string ReadLine(TextReader reader)
         {
             var sb = new StringBuilder();
             // Reading stops at the newline or at end of stream, and a trailing CR is dropped. A
@@ -161,7 +161,7 @@ namespace TelteLin.WindowsSupport
                 await writer.WriteLineAsync(Json.Write(request)).ConfigureAwait(false);
                 using (var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, true))
                 {
-                    string response = await System.Threading.Tasks.Task.Run(() => ReadLine(reader)).ConfigureAwait(false);
+                    string response = await Task.Run(() => ReadLine(reader)).ConfigureAwait(false);
                     var result = Json.Read<ControlResponse>(response);
                     // A reply carrying another request's id is rejected.
                     if (result.requestId != request.requestId) throw new InvalidOperationException("Helper response mismatch");

@@ -252,7 +252,6 @@ namespace TelteLin.WindowsSupport
                                 "TELTELIN-UAC-Service.exe",
                                 "S-1-5-18", session))
                             throw new IOException("Unknown sign-in capture agent");
-                        var activePipe = pipe;
                         var lease = new SignInLease
                         {
                             device = device,
@@ -261,7 +260,7 @@ namespace TelteLin.WindowsSupport
                             counterId = permission.counterId,
                             controlAllowed = permission.controlAllowed
                         };
-                        await UacPipe.WriteAsync(activePipe, lease, lifetime.Token)
+                        await UacPipe.WriteAsync(pipe, lease, lifetime.Token)
                             .ConfigureAwait(false);
                         // Blocks until the agent writes back or the pipe closes. Either one ends
                         // the capture.

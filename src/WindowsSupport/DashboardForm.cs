@@ -416,7 +416,7 @@ namespace TelteLin.WindowsSupport
                 RefreshSignInOption();
                 // Focus goes to the remote toggle only when the helper is configured; otherwise to
                 // the startup box.
-                ActiveControl = toggle.Enabled ? (Control)toggle : runWithWindows;
+                ActiveControl = toggle.Enabled ? toggle : runWithWindows;
                 // AutoScroll may have scrolled to the focused control; this keeps the view at the
                 // top.
                 AutoScrollPosition = Point.Empty;

@@ -228,9 +228,8 @@ namespace TelteLin.WindowsSupport
                     // In sync mode, ok means the snapshot was not blocked. Otherwise ok means the
                     // clipboard text was read.
                     result.Add("type","clipboard_copy_result"); result.Add("sessionId",participantId); result.Add("id",id); result.Add("sequence",i); result.Add("final",i==chunks-1); result.Add("ok",sync?snapshot.Kind!="blocked":text!=null); result.Add("data",text==null?"":text.Substring(i*4096,Math.Min(4096,text.Length-(i*4096))));
-                    Dictionary<string,object> sent=result;
-                    if (sync) { sent["kind"]=snapshot.Kind; if(snapshot.Revision!=null) { sent["revision"]=snapshot.Revision; } if(snapshot.Reason!=null) { sent["reason"]=snapshot.Reason; } }
-                    await SocketIO.SendTextAsync(c.socket,c.send,sent,linked.Token).ConfigureAwait(false);
+                    if (sync) { result["kind"]=snapshot.Kind; if(snapshot.Revision!=null) { result["revision"]=snapshot.Revision; } if(snapshot.Reason!=null) { result["reason"]=snapshot.Reason; } }
+                    await SocketIO.SendTextAsync(c.socket,c.send,result,linked.Token).ConfigureAwait(false);
                 }
             } } catch {}
             finally { Interlocked.Exchange(ref c.copyBusy, 0); }

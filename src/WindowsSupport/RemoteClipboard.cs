@@ -56,8 +56,8 @@ public static class RemoteClipboard {
         if (payload == null || payload.Length < 50 || payload.Length > WireLimit) throw new InvalidDataException("Invalid clipboard command size");
         string header = Encoding.ASCII.GetString(payload, 0, 50);
         if (!(header.StartsWith(Prefix, StringComparison.Ordinal) || header.StartsWith(StorePrefix, StringComparison.Ordinal) || header.StartsWith(ImagePrefix, StringComparison.Ordinal)) || header[49] != ':') throw new InvalidDataException("Unsupported clipboard command");
-        string id = header.Substring(17, 32); char c;
-        foreach (char ch in id) { c = ch; if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) throw new InvalidDataException("Invalid clipboard request"); }
+        string id = header.Substring(17, 32);
+        foreach (char c in id) { if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) throw new InvalidDataException("Invalid clipboard request"); }
         return id;
     }
     public static string Decode(byte[] payload) {

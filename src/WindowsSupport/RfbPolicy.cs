@@ -24,7 +24,7 @@ public static class RfbPolicy {
     /// <summary>
     /// Reads a big-endian 32-bit value. Values with the top bit set come out negative.
     /// </summary>
-    static int I32(byte[] b,int offset) => (int)((uint)((b[offset]<<24) | (b[offset+1]<<16) | (b[offset+2]<<8) | b[offset+3]));
+    static int I32(byte[] b,int offset) => (b[offset]<<24) | (b[offset+1]<<16) | (b[offset+2]<<8) | b[offset+3];
     static async Task Copy(Stream source, Func<byte[], int, Task> send, long length, System.Threading.CancellationToken token)
     {
         // This rejects negative lengths and anything over 128 MiB before any data is copied.
@@ -134,11 +134,10 @@ public static class RfbPolicy {
                     // FramebufferUpdateRequest 9, KeyEvent 7, PointerEvent 5. Any other type ends
                     // the session.
                     if(type[0] == 0) packet = await Read(source, 19, token).ConfigureAwait(false); else if(type[0] == 3) packet = await Read(source, 9, token).ConfigureAwait(false); else if(type[0] == 4) packet = await Read(source, 7, token).ConfigureAwait(false); else if(type[0] == 5) packet = await Read(source, 5, token).ConfigureAwait(false); else throw new InvalidDataException("RFB extension is disabled");
-                    var payload = packet;
                     if(type[0] == 4)
                     {
-                        int keysym = I32(payload, 3);
-                        if(payload[0] != 0)
+                        int keysym = I32(packet, 3);
+                        if(packet[0] != 0)
                         {
                             // The set is capped at 256 entries. Pressing a key that is already
                             // held again does not count against the cap.
@@ -152,19 +151,19 @@ public static class RfbPolicy {
                         // Only the latest pointer event is kept, as type byte plus mask, x and y,
                         // so a reset can repeat it with the buttons up.
                         resetBuf = new byte[6];
-                        resetBuf[0] = 5; Array.Copy(payload,0,resetBuf,1,5);
+                        resetBuf[0] = 5; Array.Copy(packet,0,resetBuf,1,5);
                     }
                     if(type[0] == 0)
                     {
                         // Byte 3 of the packet is bits-per-pixel and byte 6 is the true-colour
                         // flag once the three padding bytes are counted. Only 32-bit true colour
                         // passes, which matches the 4-bytes-per-pixel sizes used in ServerAsync.
-                        if(payload[3] != 32 || payload[6] != 1) throw new InvalidDataException("Unsupported pixel format");
+                        if(packet[3] != 32 || packet[6] != 1) throw new InvalidDataException("Unsupported pixel format");
                     }
                     // The type and body are sent separately and only after validation, so a
                     // rejected message forwards nothing.
                     await send(type, 1).ConfigureAwait(false);
-                    await send(payload, payload.Length).ConfigureAwait(false);
+                    await send(packet, packet.Length).ConfigureAwait(false);
                     break;
             }
         }

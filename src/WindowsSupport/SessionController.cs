@@ -87,8 +87,8 @@ public sealed class SessionController {
         // Decide takes the lock again, so it is called after the lock is released.
         if (approved) Decide(request.sessionId, Consent.AllowControl);
         else {
-            var join = Requested;
-            if (join != null) join(request);
+            var requested = Requested;
+            if (requested != null) requested(request);
         }
         return true;
     }
@@ -177,12 +177,12 @@ public sealed class SessionController {
             if (automatic) choice = Consent.AllowControl;
         }
         if (approved) {
-            var dec = Decision;
-            if (dec != null) dec(request.sessionId, true, true);
+            var decision = Decision;
+            if (decision != null) decision(request.sessionId, true, true);
             return true;
         }
-        var r = Requested;
-        if (r != null) r(request);
+        var requested = Requested;
+        if (requested != null) requested(request);
         return true;
     }
     public bool Decide(string id, Consent consent) {
@@ -196,8 +196,8 @@ public sealed class SessionController {
                 join.choice = consent;
                 // A declined join is removed immediately, so the same id can be requested again.
                 if (consent == Consent.Decline) joins.Remove(id);
-                var join_decision = JoinDecision;
-                if (join_decision != null) join_decision(id, join.request.captureId,
+                var joinDecision = JoinDecision;
+                if (joinDecision != null) joinDecision(id, join.request.captureId,
                     consent != Consent.Decline,
                     consent == Consent.AllowControl && join.request.controlAllowed);
                 return true;
@@ -214,8 +214,8 @@ public sealed class SessionController {
                 lease.Cancel(); lease.Dispose(); lease = null;
             }
         }
-        var d = Decision;
-        if (d != null) d(id, consent != Consent.Decline, consent == Consent.AllowControl);
+        var decision = Decision;
+        if (decision != null) decision(id, consent != Consent.Decline, consent == Consent.AllowControl);
         return true;
     }
     public bool OnApproved(string id, string dataToken, bool controlAllowed) {
@@ -234,8 +234,8 @@ public sealed class SessionController {
             // revision 0 until the first reset.
             revision = 0;
         }
-        var ap = Approved;
-        if (ap != null) ap(new ApprovedSession { sessionId = id, dataToken = dataToken,
+        var approved = Approved;
+        if (approved != null) approved(new ApprovedSession { sessionId = id, dataToken = dataToken,
             counterId = counter,
             controlAllowed = controlAllowed, cancellation = token });
         return true;
@@ -260,14 +260,14 @@ public sealed class SessionController {
     }
 
     public void RevokeAutomaticConsent() {
-        string captureId; var joined = new List<Join>();
+        string captureId; var automaticJoins = new List<Join>();
         lock (gate) {
             captureId = pending != null && automatic ? pending.sessionId : null;
             foreach (var join in joins.Values)
-                if (join.automatic) joined.Add(join);
+                if (join.automatic) automaticJoins.Add(join);
         }
         if (captureId != null) { Stop(captureId); return; }
-        foreach (var join in joined) StopJoin(join.request.sessionId,
+        foreach (var join in automaticJoins) StopJoin(join.request.sessionId,
             join.request.captureId, true);
     }
     public bool IsCurrent(string id) { lock (gate) return pending != null && pending.sessionId == id; }

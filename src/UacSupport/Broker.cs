@@ -112,9 +112,9 @@ namespace TelteLin.UacSupport
                         // A positive sign-in console value sends the device through remote sign-in
                         // when the owner allows it; otherwise presence reports whether the owner
                         // is signed in at the console.
-                        int audience = UacNative.SignInConsole();
-                        if (audience > 0 && BootPresence.RemoteSignInAllowed(record.ownerSid))
-                            await BootPresence.RunRemoteSignIn(record, enrollment, audience, lifetime.Token).ConfigureAwait(false);
+                        int signInSession = UacNative.SignInConsole();
+                        if (signInSession > 0 && BootPresence.RemoteSignInAllowed(record.ownerSid))
+                            await BootPresence.RunRemoteSignIn(record, enrollment, signInSession, lifetime.Token).ConfigureAwait(false);
                         else
                             await BootPresence.Report(enrollment.deviceCredential, !UacNative.ConsoleOwnerSignedIn(record.ownerSid),
                                     lifetime.Token).ConfigureAwait(false);
@@ -220,11 +220,11 @@ namespace TelteLin.UacSupport
                     {
                         try
                         {
-                            using (CancellationTokenSource start0 = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token))
+                            using (CancellationTokenSource startTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token))
                             {
-                                start0.CancelAfter(20000);
-                                await UacPipe.WriteAsync(owner, new { type = "hello", nonce = nonce }, start0.Token).ConfigureAwait(false);
-                                string body = await UacPipe.ReadAsync(owner, start0.Token).ConfigureAwait(false);
+                                startTimeout.CancelAfter(20000);
+                                await UacPipe.WriteAsync(owner, new { type = "hello", nonce = nonce }, startTimeout.Token).ConfigureAwait(false);
+                                string body = await UacPipe.ReadAsync(owner, startTimeout.Token).ConfigureAwait(false);
                                 start = Json.Read<UacStart>(body);
                                 start.Validate();
                                 // The nonce echo ties the start request to this connection's
@@ -242,9 +242,9 @@ namespace TelteLin.UacSupport
                                 // If the 20-second start budget runs out while waiting on the
                                 // agent, the child is disposed at once instead of being left
                                 // running unconfirmed.
-                                using (start0.Token.Register(() => { if (child != null) child.Dispose(); }))
+                                using (startTimeout.Token.Register(() => { if (child != null) child.Dispose(); }))
                                 {
-                                    await agent.WaitForConnectionAsync(start0.Token).ConfigureAwait(false);
+                                    await agent.WaitForConnectionAsync(startTimeout.Token).ConfigureAwait(false);
                                     // The pipe client must be exactly the process just started and
                                     // must verify as the agent binary running as SYSTEM in the
                                     // owner's session; another process that wins the race to this
@@ -256,8 +256,8 @@ namespace TelteLin.UacSupport
                                         ownerSid = record.ownerSid,
                                         session = identity.session,
                                         request = start
-                                    }, start0.Token).ConfigureAwait(false);
-                                    string readyBody = await UacPipe.ReadAsync(agent, start0.Token).ConfigureAwait(false);
+                                    }, startTimeout.Token).ConfigureAwait(false);
+                                    string readyBody = await UacPipe.ReadAsync(agent, startTimeout.Token).ConfigureAwait(false);
                                     Dictionary<string, object> readyMessage = Json.Read<Dictionary<string, object>>(readyBody);
                                     // The agent must echo the session id and return an expiry in
                                     // the future and no later than MaxPortalAuthorization plus
@@ -271,7 +271,7 @@ namespace TelteLin.UacSupport
                                         throw new InvalidOperationException("Capture agent did not authorize this lease");
                                 }
                                 lease = new UacLease(nonce, approvedUntil, liveness.ElapsedMilliseconds);
-                                await UacPipe.WriteAsync(owner, new { type = "ready", sessionId = start.sessionId }, start0.Token).ConfigureAwait(false);
+                                await UacPipe.WriteAsync(owner, new { type = "ready", sessionId = start.sessionId }, startTimeout.Token).ConfigureAwait(false);
                                 ready = true;
                             }
                             using (cancellation.Token.Register(() => { if (child != null) child.Dispose(); }))

@@ -280,10 +280,10 @@ namespace TelteLin.WindowsSupport
                 PipeDirection.InOut, PipeOptions.Asynchronous))
             using (lifetime.Token.Register(() => pipe.Dispose()))
             {
-                var boundary = Process.GetCurrentProcess().SessionId;
+                var session = Process.GetCurrentProcess().SessionId;
                 // The agent exits without connecting unless the sign-in state of its own session
                 // is Allowed.
-                if (UacDesktop.SignInState(boundary, record.ownerSid) !=
+                if (UacDesktop.SignInState(session, record.ownerSid) !=
                     UacDesktopState.Allowed) return;
                 await pipe.ConnectAsync(5000, lifetime.Token).ConfigureAwait(false);
                 // A server ID check of 0 matches the broker side, which uses the same check when
@@ -293,35 +293,35 @@ namespace TelteLin.WindowsSupport
                     throw new IOException("Unknown sign-in broker");
                 var request = await UacPipe.ReadAsync(pipe, lifetime.Token)
                     .ConfigureAwait(false);
-                var settings = Json.Read<SignInLease>(request);
-                settings.device.Validate();
-                var lockApproval = new ApprovedSession
+                var lease = Json.Read<SignInLease>(request);
+                lease.device.Validate();
+                var permission = new ApprovedSession
                 {
-                    sessionId = settings.sessionId,
-                    dataToken = settings.dataToken,
-                    counterId = settings.counterId,
-                    controlAllowed = settings.controlAllowed,
+                    sessionId = lease.sessionId,
+                    dataToken = lease.dataToken,
+                    counterId = lease.counterId,
+                    controlAllowed = lease.controlAllowed,
                     cancellation = lifetime.Token
                 };
                 // The guard polls the sign-in state every 2 s against the shared lifetime source,
                 // which lets it end the session when the state changes.
                 using (var guard = new UacStreamGuard(
-                    () => UacDesktop.SignInState(boundary, record.ownerSid), lifetime, 2000))
+                    () => UacDesktop.SignInState(session, record.ownerSid), lifetime, 2000))
                 {
-                    var engine = new VncSession(settings.device,
+                    var engine = new VncSession(lease.device,
                         Path.Combine(UacInstallation.Root, "engine"),
                         UacInstallation.Runtime);
                     // A second read from the broker is used only as a stop signal. Any message,
                     // pipe close or error ends the engine.
-                    var brokerLock = UacPipe.ReadAsync(pipe, lifetime.Token);
-                    var engineLock = engine.StartPrivilegedAsync(lockApproval,
+                    var brokerStop = UacPipe.ReadAsync(pipe, lifetime.Token);
+                    var engineRun = engine.StartPrivilegedAsync(permission,
                         record.ownerSid, null, guard.WaitAsync, lifetime.Token, true);
-                    var first = await Task.WhenAny(brokerLock, engineLock).ConfigureAwait(false);
+                    var first = await Task.WhenAny(brokerStop, engineRun).ConfigureAwait(false);
                     // Whichever task finishes first, cancelling the lifetime tears down the other
                     // one and the pipe. The engine's own exception is still allowed to propagate.
                     lifetime.Cancel();
-                    await engineLock.ConfigureAwait(false);
-                    try { await brokerLock.ConfigureAwait(false); } catch { }
+                    await engineRun.ConfigureAwait(false);
+                    try { await brokerStop.ConfigureAwait(false); } catch { }
                 }
             }
         }

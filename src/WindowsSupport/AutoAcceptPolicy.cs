@@ -34,13 +34,13 @@ namespace TelteLin.WindowsSupport {
                 if (Object.Equals(schema,4) && Object.Equals(hours,8)
                     && saved.TryGetValue("startedAt", out object started)
                     && saved.TryGetValue("expiresAt", out object ending)
-                    && DateTimeOffset.TryParse(started as string, out DateTimeOffset laterStarted)
-                    && DateTimeOffset.TryParse(ending as string, out DateTimeOffset laterEnding)
-                    && laterEnding-laterStarted==TimeSpan.FromHours(8) && laterStarted<=now) {
+                    && DateTimeOffset.TryParse(started as string, out DateTimeOffset savedStart)
+                    && DateTimeOffset.TryParse(ending as string, out DateTimeOffset savedEnd)
+                    && savedEnd-savedStart==TimeSpan.FromHours(8) && savedStart<=now) {
                     timedSelected = true;
                     // Remaining time is carried over from wall time; for example, 6 hours left at
                     // load gives a deadline 6 hours past the current stopwatch reading.
-                    if (now<laterEnding) { deadline=this.clock()+(laterEnding-now); savedExpiry=laterEnding; }
+                    if (now<savedEnd) { deadline=this.clock()+(savedEnd-now); savedExpiry=savedEnd; }
                 }
             } catch(IOException) { }
             catch(UnauthorizedAccessException) { }

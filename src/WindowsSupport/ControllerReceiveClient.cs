@@ -119,7 +119,7 @@ namespace TelteLin.WindowsSupport
                 byte[] bytes = new byte[65560];
                 while (!lifetime.IsCancellationRequested)
                 {
-                    using (MemoryStream text = new MemoryStream())
+                    using (MemoryStream frame = new MemoryStream())
                     {
                         WebSocketReceiveResult result;
                         do
@@ -134,20 +134,20 @@ namespace TelteLin.WindowsSupport
                                 return;
                             // The cap is checked before copying, so an oversize message fails
                             // without growing the buffer past its limit.
-                            if (text.Length + result.Count >
+                            if (frame.Length + result.Count >
                                 (result.MessageType ==
                                     WebSocketMessageType.Text
                                     ? FileProtocol.ControlSize
                                     : 65560))
                                 throw new IOException(
                                     "Oversize controller file frame");
-                            text.Write(bytes, 0, result.Count);
+                            frame.Write(bytes, 0, result.Count);
                         }
                         while (!result.EndOfMessage);
                         if (result.MessageType == WebSocketMessageType.Binary)
-                            await Binary(text.ToArray()).ConfigureAwait(false);
+                            await Binary(frame.ToArray()).ConfigureAwait(false);
                         else
-                            await Text(text.ToArray()).ConfigureAwait(false);
+                            await Text(frame.ToArray()).ConfigureAwait(false);
                     }
                 }
             }

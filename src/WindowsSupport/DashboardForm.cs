@@ -13,7 +13,7 @@ namespace TelteLin.WindowsSupport
             Height = 38,
             Padding = new Padding(16, 8, 16, 4)
         };
-        readonly ToolTip folderTip = new ToolTip();
+        readonly ToolTip toolTip = new ToolTip();
         readonly RemoteControlSwitch toggle = new RemoteControlSwitch();
         readonly NotifyIcon tray = new NotifyIcon
         {
@@ -187,8 +187,8 @@ namespace TelteLin.WindowsSupport
                     RefreshSignInOption();
                 }
             };
-            folderTip.SetToolTip(runWithWindows, "Starts the tray helper after Windows login.");
-            folderTip.SetToolTip(signIn, "Allows authorized PRILATRO operators to control the Windows sign-in screen. Requires after-login startup, current UAC support and administrator approval.");
+            toolTip.SetToolTip(runWithWindows, "Starts the tray helper after Windows login.");
+            toolTip.SetToolTip(signIn, "Allows authorized PRILATRO operators to control the Windows sign-in screen. Requires after-login startup, current UAC support and administrator approval.");
             signIn.Click += async delegate
             {
                 // AutoCheck is off, so Checked still shows the old state here and its negation is
@@ -234,7 +234,7 @@ namespace TelteLin.WindowsSupport
                 Text = savedFolder == null ? SavedFileFolder.DefaultRoot : savedFolder()
             };
             // The path label ellipsizes long text, so the tooltip holds the full path.
-            folderTip.SetToolTip(folderPath, folderPath.Text);
+            toolTip.SetToolTip(folderPath, folderPath.Text);
             assignFolderButton.Click += delegate
             {
                 try
@@ -244,7 +244,7 @@ namespace TelteLin.WindowsSupport
                     {
                         folderPath.Text = savedFolder();
                     }
-                    folderTip.SetToolTip(folderPath, folderPath.Text);
+                    toolTip.SetToolTip(folderPath, folderPath.Text);
                 }
                 catch (Exception ex)
                 {
@@ -436,14 +436,14 @@ namespace TelteLin.WindowsSupport
             {
                 return;
             }
-            bool? state = RemoteSignInState == null ? null : RemoteSignInState();
+            bool? signInState = RemoteSignInState == null ? null : RemoteSignInState();
             // A tri-state result counts as on only when it is true; null leaves the box unchecked
             // and, through HasValue below, disabled.
-            signIn.Checked = state.GetValueOrDefault() && state.HasValue;
+            signIn.Checked = signInState.GetValueOrDefault() && signInState.HasValue;
             // The box stays usable while already checked even if after-login startup is off, so
             // sign-in access can still be turned off.
             signIn.Enabled = (runWithWindows.Checked || signIn.Checked) &&
-                state.HasValue &&
+                signInState.HasValue &&
                 !savingStartup &&
                 !changingSignIn &&
                 !uacBusy;
@@ -661,7 +661,7 @@ namespace TelteLin.WindowsSupport
             if (disposing)
             {
                 refresh.Dispose();
-                folderTip.Dispose();
+                toolTip.Dispose();
                 // Hiding the tray icon before disposal keeps a dead icon from staying in the
                 // notification area.
                 tray.Visible = false;

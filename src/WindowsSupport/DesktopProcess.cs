@@ -15,7 +15,7 @@ namespace TelteLin.WindowsSupport
         private const uint ProcessQueryInfo = 0x1000;
         private const uint ReadToken = 10;
         private const int TokenSession = 12;
-        private const uint TokenShape = 11;
+        private const uint PrimaryTokenAccess = 11;
         private const int Impersonation = 2;
         private const int TokenPrimary = 1;
         private const uint CreateNoWindow = 0x08000000;
@@ -64,7 +64,7 @@ namespace TelteLin.WindowsSupport
                         Process.GetCurrentProcess().SessionId);
                 // The duplicate is a primary token, which CreateProcessWithTokenW needs; the
                 // caller owns and must close it.
-                if (!UacNative.DuplicateTokenEx(token, TokenShape, IntPtr.Zero,
+                if (!UacNative.DuplicateTokenEx(token, PrimaryTokenAccess, IntPtr.Zero,
                     Impersonation, TokenPrimary,
                     out duplicate))
                     throw new Win32Exception();

@@ -62,12 +62,12 @@ namespace TelteLin.WindowsSupport
 
         void Hold(string path)
         {
-            const uint share = 1 | 2, open = 3, directory = 0x02000000, reparse = 0x00200000,
+            const uint share = 1 | 2, open = 3, backupSemantics = 0x02000000, reparse = 0x00200000,
                 reparseAttribute = 0x400, directoryAttribute = 0x10;
             // Opening with the reparse and backup flags opens the link itself instead of its
             // target.
             var handle = CreateFile(path.StartsWith(@"\\?\") ? path : @"\\?\" + path,
-                0, share, IntPtr.Zero, open, directory | reparse, IntPtr.Zero);
+                0, share, IntPtr.Zero, open, backupSemantics | reparse, IntPtr.Zero);
             if (handle.IsInvalid)
             {
                 handle.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error());

@@ -55,10 +55,10 @@ namespace TelteLin.WindowsSupport
                 {
                     return;
                 }
-                var registry = new WindowsStartup();
+                var startup = new WindowsStartup();
                 var active = CurrentEnrollment();
                 var installed = UacInstallation.Read(true);
-                var startsAtSignIn = registry.Enabled;
+                var startsAtSignIn = startup.Enabled;
                 UacScm.Start();
                 BootPresence.Update(installed, startsAtSignIn ? active : null);
             }
@@ -656,8 +656,7 @@ namespace TelteLin.WindowsSupport
                 {
                     return;
                 }
-                const bool enableStartupVisibility = true;
-                await UacSetupUi.Run(enableStartupVisibility, () => { }, allowed);
+                await UacSetupUi.Run(true, () => { }, allowed);
                 await Task.Run(UpdateBootPresence);
             };
             dashboard.Shown += delegate

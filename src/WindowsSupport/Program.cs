@@ -159,7 +159,7 @@ namespace TelteLin.WindowsSupport
                 return;
             }
             CredentialStore store = new CredentialStore();
-            Enrollment posResumeSetup = null;
+            Enrollment posEnrollment = null;
             if (posStartup)
             {
                 try
@@ -167,7 +167,7 @@ namespace TelteLin.WindowsSupport
                     // POS startup continues only when resuming is allowed and an enrollment
                     // exists; the loaded capability is forwarded below.
                     if (!WindowsStartup.CanResumeFromPos() ||
-                        (posResumeSetup = store.Load()) == null)
+                        (posEnrollment = store.Load()) == null)
                     {
                         return;
                     }
@@ -198,14 +198,14 @@ namespace TelteLin.WindowsSupport
                     {
                         if (posStartup)
                         {
-                            // posResumeSetup is never null here, because POS startup returns
+                            // posEnrollment is never null here, because POS startup returns
                             // earlier when no enrollment loaded.
                             LocalControl.SendAsync(
                                 LocalControl.PipeName,
                                 new ControlRequest
                                 {
                                     command = "resume-pos-startup",
-                                    capability = posResumeSetup.capability,
+                                    capability = posEnrollment.capability,
                                     requestId = Guid.NewGuid().ToString("N"),
                                 },
                                 CancellationToken.None).Wait();

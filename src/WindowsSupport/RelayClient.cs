@@ -183,10 +183,10 @@ namespace TelteLin.WindowsSupport
             string action = message.ContainsKey("action") ? message["action"] as string : null;
             string capture = message.ContainsKey("sessionId") ? message["sessionId"] as string : null;
             string participant = message.ContainsKey("participantId") ? message["participantId"] as string : capture;
-            string request = message.ContainsKey("commandId") ? message["commandId"] as string : null;
+            string commandId = message.ContainsKey("commandId") ? message["commandId"] as string : null;
             // A result is sent only for a participant that passes Enrollment.Token and for a
             // 32-character lowercase hex commandId.
-            Action<bool> send = delegate(bool ok) { if (Enrollment.Token(participant) && request != null && Regex.IsMatch(request, "\\A[a-f0-9]{32}\\z")) { Send(c, new { type="system_action_result", commandId=request, participantId=participant, ok=ok }); } };
+            Action<bool> send = delegate(bool ok) { if (Enrollment.Token(participant) && commandId != null && Regex.IsMatch(commandId, "\\A[a-f0-9]{32}\\z")) { Send(c, new { type="system_action_result", commandId, participantId=participant, ok=ok }); } };
             TimeSpan actionDuration;
             // Before logon, system actions are always refused. So is an unsupported action or an
             // expiry outside the window.

@@ -28,7 +28,7 @@ public static class RemoteClipboard {
     /// 4 = 6666668 base64 characters, plus the 50-byte header.
     /// </summary>
     public const int WireLimit = 6666718;
-    private const string Prefix = "TELTELIN-PASTE/1:";
+    private const string PastePrefix = "TELTELIN-PASTE/1:";
     private const string StorePrefix = "TELTELIN-STORE/1:";
     private const string ImagePrefix = "TELTELIN-IMAGE/1:";
     /// <summary>
@@ -55,7 +55,7 @@ public static class RemoteClipboard {
     public static string RequestId(byte[] payload) {
         if (payload == null || payload.Length < 50 || payload.Length > WireLimit) throw new InvalidDataException("Invalid clipboard command size");
         string header = Encoding.ASCII.GetString(payload, 0, 50);
-        if (!(header.StartsWith(Prefix, StringComparison.Ordinal) || header.StartsWith(StorePrefix, StringComparison.Ordinal) || header.StartsWith(ImagePrefix, StringComparison.Ordinal)) || header[49] != ':') throw new InvalidDataException("Unsupported clipboard command");
+        if (!(header.StartsWith(PastePrefix, StringComparison.Ordinal) || header.StartsWith(StorePrefix, StringComparison.Ordinal) || header.StartsWith(ImagePrefix, StringComparison.Ordinal)) || header[49] != ':') throw new InvalidDataException("Unsupported clipboard command");
         string id = header.Substring(17, 32);
         foreach (char c in id) { if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) throw new InvalidDataException("Invalid clipboard request"); }
         return id;

@@ -114,13 +114,13 @@ namespace TelteLin.WindowsSupport
                 {
                     ProcessStatus status;
                     int needed;
-                    const int ServiceProcess = 0x4;
+                    const int ServiceRunning = 0x4;
                     // Checking pid > 0 first skips the SCM queries for an invalid id. State 0x4 is
                     // running, and the pid is compared only for a running service, so a stopped
                     // service never matches a reused process id.
                     return pid > 0 && Expected(service)
                         && QueryServiceStatusEx(service, 0, out status, Marshal.SizeOf(typeof(ProcessStatus)), out needed)
-                        && status.state == ServiceProcess && (int) status.pid == pid;
+                        && status.state == ServiceRunning && (int) status.pid == pid;
                 }
                 finally { CloseServiceHandle(service); }
             }

@@ -183,12 +183,12 @@ public static class RfbPolicy {
         if(I32(result,0) != 0) throw new InvalidDataException("Engine authentication failed");
         await send(result,4).ConfigureAwait(false);
         var server = await Read(source, 24, token).ConfigureAwait(false);
-        var name = I32(server,20);
+        var nameLength = I32(server,20);
         // Byte 4 is bits-per-pixel. Bytes 20 to 23 hold the desktop-name length that follows the
         // 24-byte header.
-        if(server[4] != 32 || name < 0 || name > 8192) throw new InvalidDataException("Invalid engine initialization");
+        if(server[4] != 32 || nameLength < 0 || nameLength > 8192) throw new InvalidDataException("Invalid engine initialization");
         await send(server,24).ConfigureAwait(false);
-        await Copy(source, send, name, token).ConfigureAwait(false);
+        await Copy(source, send, nameLength, token).ConfigureAwait(false);
         while(true)
         {
             var type = await Read(source,1,token).ConfigureAwait(false);

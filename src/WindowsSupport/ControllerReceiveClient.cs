@@ -33,7 +33,7 @@ namespace TelteLin.WindowsSupport
 
         public ControllerReceiveClient()
             : this(new Uri("wss://www.support-relay.example:2443/"),
-                Path.Combine(@"C:\lorbetia", "remote"))
+                ControllerFolders.Root)
         {
         }
 
